@@ -1,0 +1,7 @@
+using Microsoft.UI.Xaml.Controls;
+namespace MediaViewer
+{
+    public sealed partial class MainPage : Page
+    {
+    }
+}
