@@ -1,4 +1,5 @@
 using WinUILibrary;
+using MediaViewer.Properties;
 
 namespace MediaViewer
 {

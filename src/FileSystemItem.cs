@@ -1,5 +1,7 @@
 using System.Runtime.CompilerServices;
 using WinUILibrary;
+using MediaViewer.Properties;
+using FileAttributes = System.IO.FileAttributes;
 using Windows.Graphics.Imaging;
 using Windows.Storage;
 using Windows.Storage.Streams;

@@ -15,7 +15,7 @@ namespace MediaViewer
         ObservableCollection<FileSystemItem> _temp;
         ListMode _mode;
 
-        public ObservableCollection<FileSystemItem> List(ListMode mode)
+        public ObservableCollection<FileSystemItem> List(ListMode mode = ListMode.Auto)
         {
             // Auto keeps the last mode; any other value is stored first.
             if (ListMode.Auto != mode) _mode = mode;

@@ -304,7 +304,7 @@ namespace MediaViewer
   	    // tabs sum only the files in FileList.
   	    if(DriveLen < path.Length && data.IsAll) {
         	Total.Visibility = Visibility.Visible;
-	        await GetFolderSizeAsync(path, _cts.Token, progress, hiden);
+	        await GetDirectorySyzeFromPath(path, hiden, _cts.Token, progress);
 	      } else {
 	        Total.Visibility = Visibility.Collapsed;
 	        await GetTotalFileSizeAsync(FileList, _cts.Token, progress);
@@ -578,12 +578,12 @@ namespace MediaViewer
 
     private async void TabsView_AddTabButtonClick(TabView sender, object e)
     {
-      await TabsAddEvent(sender);
+      await AddGroupTab(sender);
     }
 
     private async void NewTabKeyboardAccelerator_Invoked(KeyboardAccelerator sender, KeyboardAcceleratorInvokedEventArgs e)
     {
-      await TabsAddEvent(TabsView);
+      await AddGroupTab(TabsView);
       e.Handled = true;
     }
 

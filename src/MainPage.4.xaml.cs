@@ -3,12 +3,14 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Storage;
+using FileAttributes = System.IO.FileAttributes;
 
 
 namespace MediaViewer;
 
 public sealed partial class MainPage : Page
 {
+#if FILE_MANAGER
 	/// <summary>
 	/// ファイルマネージャの初期化処理
 	/// </summary>
@@ -36,6 +38,7 @@ public sealed partial class MainPage : Page
 		// Hiding the pager also clears its selection to -1.
 		if (!ViewModel.Pager.IsPagerVisible && ViewModel.Pager.Current >= 0) ViewModel.Pager.Current = -1;
 	}
+#endif
 
 	#region "ドラッグ＆ドロップ"
 	/// <summary>

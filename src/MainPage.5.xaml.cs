@@ -27,9 +27,9 @@ namespace MediaViewer
             if (!hiden)
             {
                 var v = FolderBuff.Find((n) => n.Path == path);
-                if (v.Path != default || v.Count != default || v.Size != default)
+                if (v.Path != default || v.count != default || v.Size != default)
                 {
-                    progress?.Report((v.Size, v.Count));
+                    progress?.Report((v.Size, v.count));
                     return v.Size;
                 }
             }
@@ -98,29 +98,38 @@ namespace MediaViewer
             e.AllowedOperations = DataPackageOperation.Copy;
             e.Data.Properties.Title = "File binder";
             e.Data.Properties.Description = "Drop selected files.";
-            List<StorageFile> files = [];
-            foreach (FileSystemItem item in FilesView.SelectedItems)
+            // The deferral keeps the drag waiting until the files below are in its data.
+            var deferral = e.GetDeferral();
+            try
             {
-                if (item.IsCloud || !System.IO.File.Exists(item.Path))
-                    continue;
-                if (item.NormalPath.Length < 260)
+                List<StorageFile> files = [];
+                foreach (FileSystemItem item in FilesView.SelectedItems)
                 {
-                    files.Add(await StorageFile.GetFileFromPathAsync(item.NormalPath));
+                    if (item.IsCloud || !System.IO.File.Exists(item.Path))
+                        continue;
+                    if (item.NormalPath.Length < 260)
+                    {
+                        files.Add(await StorageFile.GetFileFromPathAsync(item.NormalPath));
+                    }
+                    else
+                    {
+                        using var stream = new System.IO.FileStream(item.Path, FileMode.Open, FileAccess.Read);
+                        files.Add(await Util.CreateStorageFileFromStreamAsync(stream, item.Name));
+                    }
                 }
-                else
+                if (files.Count == 0)
                 {
-                    using var stream = new System.IO.FileStream(item.Path, FileMode.Open, FileAccess.Read);
-                    files.Add(await Util.CreateStorageFileFromStreamAsync(stream, item.Name));
+                    e.Cancel = true;
+                    return;
                 }
+                var unique = files.GroupBy(p => p.Path.GetHashCode(StringComparison.OrdinalIgnoreCase)).Select(group => group.First());
+                e.Data.SetStorageItems(unique, true);
+                e.Data.RequestedOperation = DataPackageOperation.Copy;
             }
-            if (files.Count == 0)
+            finally
             {
-                e.Cancel = true;
-                return;
+                deferral.Complete();
             }
-            var unique = files.GroupBy(p => p.Path.GetHashCode(StringComparison.OrdinalIgnoreCase)).Select(group => group.First());
-            e.Data.SetStorageItems(unique, true);
-            e.Data.RequestedOperation = DataPackageOperation.Copy;
         }
 
         async Task DoApplicationExecute(AppsType type)
@@ -153,7 +162,7 @@ namespace MediaViewer
                     string timeText = $"{timeSpan:hh\\:mm\\:ss}";
 
                     type &= App.appsType;
-                    if ((type & AppsType.ImageTouch) != 0)
+                    if ((type & AppsType.StoreImageTouch) != 0)
                     {
                         argStart = "/c start imagetouch-args:";
                         exe = "cmd.exe";

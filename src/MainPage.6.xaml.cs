@@ -1,6 +1,3 @@
-using ByteSizeLib;
-using Collections.Pooled;
-using Files;
 using Microsoft.UI.Composition.SystemBackdrops;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;

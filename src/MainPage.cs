@@ -1,11 +1,9 @@
-using garradexAPPdllLib;
 using Microsoft.UI.Input;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Navigation;
-using Restart;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -148,7 +146,7 @@ namespace MediaViewer
         }
         public async void NewGroup_Click(object sender, RoutedEventArgs e)
         {
-            await TabsAddEvent(TabsView);
+            await AddGroupTab(TabsView);
         }
 
         public void GroupList_Click(object sender, ItemClickEventArgs e)
@@ -243,7 +241,7 @@ namespace MediaViewer
                 flyout.ShowAt(sender, options);
                 e.Handled = true;
             };
-            if (user) item.DoubleTapped += TabsDoubleTapped;
+            if (user) item.DoubleTapped += TabViewItem_DoubleTapped;
             // The close button is part of the tab template and only exists after loading. User
             // tabs show it with a tooltip; folder tabs hide it.
             item.Loaded += (s, a) =>
@@ -378,7 +376,7 @@ namespace MediaViewer
                     e.Handled = true;
                     break;
                 case Windows.System.VirtualKey.C:
-                    await ToClipBoard();
+                    await CopySelectionToClipboard();
                     e.Handled = true;
                     break;
                 case Windows.System.VirtualKey.O:
@@ -393,13 +391,13 @@ namespace MediaViewer
                     ChangeTheme();
                     e.Handled = true;
                     break;
-                case Windows.System.VirtualKey.D1:
-                case Windows.System.VirtualKey.D2:
-                case Windows.System.VirtualKey.D3:
-                case Windows.System.VirtualKey.D4:
-                case Windows.System.VirtualKey.D5:
-                    // VirtualKey.D1 to D5 are 0x31 to 0x35, so subtracting 0x30 gives 1 to 5. For
-                    // example, D3 skips 180 seconds forward, or back with Alt.
+                case Windows.System.VirtualKey.Number1:
+                case Windows.System.VirtualKey.Number2:
+                case Windows.System.VirtualKey.Number3:
+                case Windows.System.VirtualKey.Number4:
+                case Windows.System.VirtualKey.Number5:
+                    // VirtualKey.Number1 to Number5 are 0x31 to 0x35, so subtracting 0x30 gives 1 to 5.
+                    // For example, Number3 skips 180 seconds forward, or back with Alt.
                     int m1 = (int)e.Key - 0x30;
                     await SkipTimeLine(60 * (alt ? -m1 : m1));
                     break;
@@ -413,7 +411,7 @@ namespace MediaViewer
                     int m5 = (int)e.Key - 0x60;
                     await SkipTimeLine(600 * (alt ? -m5 : m5));
                     break;
-                case Windows.System.VirtualKey.D0:
+                case Windows.System.VirtualKey.Number0:
                 case Windows.System.VirtualKey.NumberPad0:
                     // A zero skip is treated as a jump back to the start.
                     await SkipTimeLine(0);
@@ -589,9 +587,9 @@ namespace MediaViewer
                         items.IsEnabled = (selItems < allItems);
                         break;
                     case "open":
-                        // Open is enabled only for exactly one selected video, and only when
-                        // App.appsType is Unknown.
-                        items.IsEnabled = !((1 != selItems) || !itm.IsVideo || (AppsType.Unknown != App.appsType));
+                        // Open is enabled only for exactly one selected video, and only when a
+                        // companion app exists.
+                        items.IsEnabled = !((1 != selItems) || !itm.IsVideo || (AppsType.Unknown == App.appsType));
                         if (!items.IsEnabled) break;
                         OpenMedia((items as MenuFlyoutSubItem)?.Items);
                         break;
@@ -644,7 +642,7 @@ namespace MediaViewer
             }
             // After the selected items are added to the target group, MemberDelete is called with
             // false to finish the move.
-            await MemberDelete(false, "M_MoveFile", Symbol.Move);
+            await MemberDelete(false, "M_MoveFile", Symbol.MoveToFolder);
         }
     }
 }

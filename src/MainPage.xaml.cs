@@ -46,7 +46,6 @@ namespace MediaViewer
         private bool _tabsAdd = false;
 
         #region メニューと点滅ボタン
-        public string M_OpenMedia { get; }
         private ObservableCollection<NavLink> _navLinks = new()
         {
             new NavLink{ Tips = Lang.GetResource("M_System/Text"), Glyph = "\uE700" },
@@ -60,7 +59,7 @@ namespace MediaViewer
         #endregion メニューと点滅ボタン
 
         #region ライト・ダーク
-        public bool IsDark => Content.ActualTheme == ElementTheme.Dark;
+        public bool IsDark => ActualTheme == ElementTheme.Dark;
         #endregion ライト・ダーク
 
         #region タブ関連のフィールド
@@ -301,9 +300,9 @@ namespace MediaViewer
                     {
                         Content = new ExplorerItem
                         {
-                            Name = volName.Name,
+                            Name = volName.str,
                             Path = "\\\\?\\" + drive.RootDirectory.FullName,
-                            Icon = volName.Icon,
+                            Icon = volName.ico,
                         },
                         HasUnrealizedChildren = true
                     };
@@ -562,13 +561,10 @@ namespace MediaViewer
             if (selectedItems.Length == 1)
             {
                 //ダブルクリックで再生始める
-                if (selectedItems.First().OpenCommand.CanExecute())
-                {
-                    _isAnimating = false;
-                    // An Unknown type, as sent by double-click, is passed on to OpenCommand
-                    // unchanged.
-                    selectedItems.First().OpenCommand.Execute(type);
-                }
+                _isAnimating = false;
+                // An Unknown type, as sent by double-click, is passed on to DoApplicationExecute
+                // unchanged.
+                await DoApplicationExecute(type);
             }
         }
 

@@ -23,6 +23,18 @@ namespace MediaViewer.Properties
         }
 
         /// <summary>
+        /// With ignore set, raises even when the value is equal; alsoNotify is raised with the property.
+        /// </summary>
+        protected bool SetProperty<T>(ref T field, T newValue, bool ignore, string alsoNotify, [CallerMemberName] string? propertyName = null)
+        {
+            if (!ignore && Equals(field, newValue)) return false;
+            field = newValue;
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(alsoNotify));
+            return true;
+        }
+
+        /// <summary>
         /// The calling member's name is filled in when none is passed.
         /// </summary>
         public void OnPropertyChanged([CallerMemberName] string? propertyName = null)
