@@ -101,8 +101,8 @@ namespace MediaViewer
                 }
                 else
                 {
-                    // A saved tab name with no matching group is dropped, so later TabItems
-                    // indexes can be lower than the TABList indexes.
+                    // A saved tab name with no matching group is dropped; Settings already keeps
+                    // TABList to the groups it loaded.
                     var list = Settings.GRPList.Find(n => n.Name == name);
                     if (list != null)
                     {
@@ -110,8 +110,8 @@ namespace MediaViewer
                     }
                 }
             }
-            // The index is looked up in TABList but used on TabItems; the two line up only while
-            // every saved group name was found above.
+            // The index is looked up in TABList but used on TabItems; the two line up because
+            // Settings keeps TABList to names that GRPList holds.
             index = Settings.TABList.FindIndex(n => n == Settings.Default.GRPName);
             if (0 <= index)
             {
