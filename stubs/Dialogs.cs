@@ -66,7 +66,8 @@ namespace WinUILibrary
                 Child = panel,
                 Padding = new Thickness(16),
                 CornerRadius = new CornerRadius(8),
-                Background = Application.Current.Resources["SystemControlBackgroundChromeMediumBrush"] as Brush,
+                Background = new SolidColorBrush(ElementTheme.Dark == owner.ActualTheme
+                    ? Windows.UI.Color.FromArgb(0xF0, 0x2B, 0x2B, 0x2B) : Windows.UI.Color.FromArgb(0xF0, 0xF9, 0xF9, 0xF9)),
             };
             border.Measure(new Windows.Foundation.Size(double.PositiveInfinity, double.PositiveInfinity));
             var popup = new Popup

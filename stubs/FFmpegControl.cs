@@ -82,9 +82,16 @@ namespace MediaLibrary
                 {
                     ExistAlbum = thumb is { Type: ThumbnailType.Image };
                 }
-                var source = MediaSource.CreateFromStorageFile(file);
-                await source.OpenAsync();
-                _player.Source = source;
+                var opened = new TaskCompletionSource<bool>();
+                TypedEventHandler<MediaPlayer, object> onOpened = (s, e) => opened.TrySetResult(true);
+                TypedEventHandler<MediaPlayer, MediaPlayerFailedEventArgs> onFailed = (s, e) => opened.TrySetResult(false);
+                _player.MediaOpened += onOpened;
+                _player.MediaFailed += onFailed;
+                _player.Source = MediaSource.CreateFromStorageFile(file);
+                bool ok = await opened.Task;
+                _player.MediaOpened -= onOpened;
+                _player.MediaFailed -= onFailed;
+                if (!ok) return false;
                 _player.PlaybackSession.Position = TimeSpan.FromSeconds(startSeconds);
                 _file = file;
                 Path = path;
