@@ -177,6 +177,11 @@ namespace MediaViewer
                             Environment.GetCommandLineArgs()[0], "21568MelvoLia.Filebinder", out string dummy);
             WorkFolder = WinUILibrary.AssemblyData.GetFilePath( System.Reflection.Assembly.GetExecutingAssembly(), dummy );
 
+            // This build is unpackaged, so no manifest declares the protocol: it is registered for
+            // this executable, per user, on every start.
+            var exePath = Environment.ProcessPath!;
+            ActivationRegistrationManager.RegisterForProtocolActivation(ArgsURL.TrimEnd(':'), exePath + ",0", Title, exePath);
+
             // The Temp folder is created at startup because OnWindowClosed lists it without
             // checking that it exists.
             var tempFolder = Path.Combine(WorkFolder, "Temp");

@@ -589,7 +589,7 @@ namespace MediaViewer
 
     private void TabsView_TabCloseRequested(TabView sender, TabViewTabCloseRequestedEventArgs e)
     {
-      if(IsFolderTab) {
+      if(e.Tab.Tag is false) {
         return;
       }
       TabsClose(e.Tab);

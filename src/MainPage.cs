@@ -542,6 +542,7 @@ namespace MediaViewer
                 {
                     FilesView.Select(i);
                 }
+                e.Handled = true;
                 return;
             }
 
@@ -551,6 +552,7 @@ namespace MediaViewer
                 if (FilesView.IsSelected(idx)) FilesView.Deselect(idx); else FilesView.Select(idx);
                 // A Ctrl-click, toggling on or off, becomes the anchor for the next Shift range.
                 _lastSelectedIndex = idx;
+                e.Handled = true;
                 return;
             }
 

@@ -23,8 +23,8 @@ namespace WinUILibrary
         }
 
         /// <summary>
-        /// The switches ("/..." words) of the command line, and of a protocol activation that starts
-        /// with url; whatever else it holds comes back in rest.
+        /// The switches ("/..." words) of the command line, and of a protocol activation argument that
+        /// holds url (Windows hands it on as "----ms-protocol:" + url); whatever else it holds comes back in rest.
         /// </summary>
         public static IEnumerable<string> ArgumentSplit(string[] args, string url, out string rest)
         {
@@ -32,8 +32,9 @@ namespace WinUILibrary
             var others = new List<string>();
             foreach (var arg in args.Skip(1))
             {
-                var words = arg.StartsWith(url, StringComparison.OrdinalIgnoreCase)
-                    ? Uri.UnescapeDataString(arg[url.Length..]).Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                var at = arg.IndexOf(url, StringComparison.OrdinalIgnoreCase);
+                var words = 0 <= at
+                    ? Uri.UnescapeDataString(arg[(at + url.Length)..]).Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                     : [arg];
                 foreach (var word in words)
                 {
@@ -45,16 +46,16 @@ namespace WinUILibrary
         }
 
         /// <summary>
-        /// True when exePath runs from the installed package of that family; localFolder is then the
+        /// True when exePath runs from the installed package of that name; localFolder is then the
         /// package's local data folder, else empty.
         /// </summary>
-        public static bool GetStoreLocal(string exePath, string packageFamilyName, out string localFolder)
+        public static bool GetStoreLocal(string exePath, string packageName, out string localFolder)
         {
             localFolder = string.Empty;
             try
             {
                 var package = Package.Current;
-                if (package.Id.FamilyName != packageFamilyName ||
+                if (package.Id.Name != packageName ||
                     !exePath.StartsWith(package.InstalledPath, StringComparison.OrdinalIgnoreCase)) return false;
                 localFolder = ApplicationData.Current.LocalFolder.Path;
                 return true;
@@ -66,12 +67,14 @@ namespace WinUILibrary
         }
 
         /// <summary>
-        /// True when the package family is installed for this user; localFolder is then its local data folder.
+        /// True when the package of that name is installed for this user (its data folder is named after
+        /// the family, name_publisherId); localFolder is then its local data folder.
         /// </summary>
-        public static bool ExistsStoreLocal(string packageFamilyName, ref string localFolder)
+        public static bool ExistsStoreLocal(string packageName, ref string localFolder)
         {
-            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Packages", packageFamilyName);
-            if (!Directory.Exists(folder)) return false;
+            var packages = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Packages");
+            var folder = Directory.Exists(packages) ? Directory.EnumerateDirectories(packages, packageName + "_*").FirstOrDefault() : null;
+            if (folder == null) return false;
             localFolder = Path.Combine(folder, "LocalState");
             return true;
         }
