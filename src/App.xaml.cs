@@ -22,6 +22,11 @@ namespace MediaViewer
     {
         private Window m_window = null!;
         /// <summary>
+        /// Set when the media libraries are missing: only the error window stays, and OnLaunched
+        /// starts nothing.
+        /// </summary>
+        private bool _stopped;
+        /// <summary>
         /// Created with initial ownership, so the first process holds the mutex from type
         /// initialization; the zero-timeout WaitOne in OnLaunched then only fails in a process that
         /// does not own it.
@@ -69,8 +74,9 @@ namespace MediaViewer
             }
 
             // Without usable media libraries only an error window is shown and initialization
-            // stops; InitializeComponent is not called.
+            // stops; InitializeComponent is not called and OnLaunched opens no main window.
             if (file == null || !Media.IsEnable(file)) {
+                _stopped = true;
                 new WinUILibrary.ErrorWindow(Title, Lang.GetResource("E_DLLS")).Activate();
                 return;
             }
@@ -127,6 +133,7 @@ namespace MediaViewer
         /// </summary>
         protected override async void OnLaunched(LaunchActivatedEventArgs e)
         {
+            if (_stopped) return;
             if (!_mutex.WaitOne(TimeSpan.Zero, true))
             {
                 //完全に起動が終わったら、OnActivatedを呼び出すようにお願いして……。

@@ -447,7 +447,7 @@ namespace MediaViewer
                 ole.OperationVR(_pitch, _yaw, _fov, _roll); return;
             }
 
-            float pd = 0f, yd = 0f, fd = 1f, rd = 0f;
+            float pd = 0f, yd = 0f, fd = 0f, rd = 0f;
             if (!altPressed)
             {
                 // Each step is 10 degrees in radians, about 0.1745.

@@ -72,6 +72,7 @@ namespace MediaViewer
 
         public static bool Remove(string path)
         {
+            if (_mediaList.TryGetValue(path, out var val) && val.Thumb is Microsoft.UI.Xaml.Media.Imaging.SoftwareBitmapSource bmp) bmp.Dispose();
             return _mediaList.Remove(path);
         }
 

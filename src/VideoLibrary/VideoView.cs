@@ -162,6 +162,10 @@ namespace VideoLibrary
         {
             if (_compositor == null) return false;
 
+            // A view that played a video before drops its old device, surface and sprite here.
+            _surface?.Dispose();
+            _graphicsDevice?.Dispose();
+            _sprite?.Dispose();
             _graphicsDevice = CanvasComposition.CreateCompositionGraphicsDevice(_compositor, _canvasDevice);
 
             // A control that has not been laid out reports zero size, and the drawing surface
@@ -209,11 +213,13 @@ namespace VideoLibrary
             // gives an 8,294,400-byte buffer.
             _stride = width * 4;
             _buffer = new byte[_stride * _height];
-            if (!_isPinned)
+            // The previous buffer is unpinned so Lock hands out the new one.
+            if (_isPinned)
             {
-                _pinnedHandle = GCHandle.Alloc(_buffer, GCHandleType.Pinned);
-                _isPinned = true;
+                _pinnedHandle.Free();
             }
+            _pinnedHandle = GCHandle.Alloc(_buffer, GCHandleType.Pinned);
+            _isPinned = true;
         }
 
         /// <summary>
@@ -297,6 +303,7 @@ namespace VideoLibrary
             {
                 _player.Stop();
                 _player.Media?.Dispose();
+                _player.Dispose();
             }
 
             // The long-path prefix is removed only for LibVLC; the thumbnail lookup below still
@@ -315,6 +322,9 @@ namespace VideoLibrary
             {
                 if (InitializeSurface() == false)
                     return false;
+                // Album art left from an audio file would cover the video and be what ToClipboard copies.
+                AlbumArtImage.Source = null;
+                AlbumArtImage.Visibility = Visibility.Collapsed;
 
                 // Callbacks and the RV32 format are set before Media is assigned, with the same
                 // width, height and stride as the buffer, so each decoded frame fits the buffer
