@@ -322,7 +322,7 @@ namespace VideoLibrary
             {
                 if (InitializeSurface() == false)
                     return false;
-                // Album art left from an audio file would cover the video and be what ToClipboard copies.
+                // Album art left from an audio file would cover the video.
                 AlbumArtImage.Source = null;
                 AlbumArtImage.Visibility = Visibility.Collapsed;
 
