@@ -41,6 +41,8 @@ public sealed partial class MainPage : Page
 #endif
 
 	#region "ドラッグ＆ドロップ"
+	private void FilesView_Drop(object sender, DragEventArgs e) => BookDraggingAsync(e);
+
 	/// <summary>
 	/// ドロップされたファイルをブックマークに登録
 	/// </summary>

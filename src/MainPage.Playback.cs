@@ -13,7 +13,5 @@ namespace MediaViewer
             await VideoItemView.PausePlayTime(MediaViewModel.CurrentPlayingView);
             VideoItemView.Pause2Play(end);
         }
-
-        private void FilesView_Drop(object sender, Microsoft.UI.Xaml.DragEventArgs e) => BookDraggingAsync(e);
     }
 }
