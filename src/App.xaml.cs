@@ -86,7 +86,7 @@ namespace MediaViewer
             var sargs = string.Empty;
             // Arguments are scanned in order, so for repeated switches the last one wins, for
             // example "/ja /en" gives en-US.
-            foreach (var arg in WinUILibrary.Libs.ArgumentSplit(args, ArgsURL, out string dummy))
+            foreach (var arg in WinUILibrary.Libs.ArgumentSplit(args, ArgsURL, out _))
             {
                 switch (arg.ToLower())
                 {
@@ -181,8 +181,8 @@ namespace MediaViewer
             // The out value from this call is passed as the base for WorkFolder and then reused as
             // a scratch ref for the companion app checks.
             StoreApp = WinUILibrary.Libs.GetStoreLocal(
-                            Environment.GetCommandLineArgs()[0], "21568MelvoLia.Filebinder", out string dummy);
-            WorkFolder = WinUILibrary.AssemblyData.GetFilePath( System.Reflection.Assembly.GetExecutingAssembly(), dummy );
+                            Environment.GetCommandLineArgs()[0], "21568MelvoLia.Filebinder", out string localFolder);
+            WorkFolder = WinUILibrary.AssemblyData.GetFilePath( System.Reflection.Assembly.GetExecutingAssembly(), localFolder );
 
             // This build is unpackaged, so no manifest declares the protocol: it is registered for
             // this executable, per user, on every start.
@@ -196,16 +196,16 @@ namespace MediaViewer
                 Directory.CreateDirectory(tempFolder);
             }
 
-            if (WinUILibrary.Libs.ExistsStoreLocal("21568MelvoLia.2609694593C64", ref dummy)) {
+            if (WinUILibrary.Libs.ExistsStoreLocal("21568MelvoLia.2609694593C64", ref localFolder)) {
                 appsType |= AppsType.StoreMView_UI3;
             }
-            if (WinUILibrary.Libs.ExistsStoreLocal("21568MelvoLia.470308BAC1C5", ref dummy)) {
+            if (WinUILibrary.Libs.ExistsStoreLocal("21568MelvoLia.470308BAC1C5", ref localFolder)) {
                 appsType |= AppsType.StoreImageTouch;
             }
-            if (WinUILibrary.Libs.ExistsStoreLocal("21568MelvoLia.4318822588F1D", ref dummy)) {
+            if (WinUILibrary.Libs.ExistsStoreLocal("21568MelvoLia.4318822588F1D", ref localFolder)) {
                 appsType |= AppsType.StoreJIGPuzzle;
             }
-            if (WinUILibrary.Libs.ExistsStoreLocal("21568MelvoLia.3DPlayer", ref dummy)) {
+            if (WinUILibrary.Libs.ExistsStoreLocal("21568MelvoLia.3DPlayer", ref localFolder)) {
                 appsType |= AppsType.Store3DPlayer;
             }
             // Settings must be loaded before the desktop companion checks, which read executable

@@ -36,7 +36,7 @@ namespace MediaViewer
         };
 
         private ItemKind _kind;
-        private MediaType MdType = MediaType.Unknown;
+        private MediaType _mediaType = MediaType.Unknown;
 
         public FileSystemItem(FileInfo info)
         {
@@ -64,9 +64,9 @@ namespace MediaViewer
             Path = data.Path;
             Update = data.Update;
             Attrib = data.Attrib;
-            // Copying MdType carries over a detected type, so the copy does not have to classify
+            // Copying _mediaType carries over a detected type, so the copy does not have to classify
             // the file again.
-            MdType = data.MdType;
+            _mediaType = data._mediaType;
         }
 
         private string _name = string.Empty;
@@ -108,7 +108,7 @@ namespace MediaViewer
             get => _kind;
             set => SetProperty(ref _kind, (value));
         }
-        public void SetType(MediaType type) { MdType = type; }
+        public void SetType(MediaType type) { _mediaType = type; }
 
         
 
@@ -152,9 +152,9 @@ namespace MediaViewer
             // are not opened to read them.
             if (IsFolder || IsCloud || string.IsNullOrEmpty(Path)) { return false; }
             // A type stored by SetType or copied by Set overrides the extension lookup.
-            if(MediaType.Unknown != MdType)
+            if(MediaType.Unknown != _mediaType)
             {
-                return type == MdType;
+                return type == _mediaType;
             }
 
             return type == DetermineMediaType(Path);
@@ -194,33 +194,33 @@ namespace MediaViewer
 
                     if (IsVideo)
                     {
-                        VideoMediaProperties resp = await MediaResolver.GetVideoProperties(Path);
-                        tip += $"\nFrame: {resp.Width} x {resp.Height} ({resp.Type})";
+                        VideoMediaProperties video = await MediaResolver.GetVideoProperties(Path);
+                        tip += $"\nFrame: {video.Width} x {video.Height} ({video.Type})";
                         // Bitrate is in bits per second; for example, 4500000 shows as 4500kbps.
-                        tip += $"\nBitrate: {resp.DataRate / 1000}kbps";
-                        tip += $"\nFrame Rate: {resp.FrameRate:F2}/sec";
-                        tip += $"\nDuration: {resp.Duration:hh\\:mm\\:ss}";
+                        tip += $"\nBitrate: {video.DataRate / 1000}kbps";
+                        tip += $"\nFrame Rate: {video.FrameRate:F2}/sec";
+                        tip += $"\nDuration: {video.Duration:hh\\:mm\\:ss}";
                     }
                     else if (IsAudio)
                     {
-                        MusicMediaProperties resp1 = MediaResolver.GetMusicProperties(Path);
+                        MusicMediaProperties music = MediaResolver.GetMusicProperties(Path);
 
-                        tip += $"\nTitle: {resp1.Title}";
-                        tip += $"\nArtist: {resp1.Artist}";
-                        tip += $"\nAlbum: {resp1.Album}";
-                        tip += $"\nTrack: #{resp1.TrackNumber}";
-                        tip += $"\nGenre: {string.Join(", ", resp1.Genre)}";
+                        tip += $"\nTitle: {music.Title}";
+                        tip += $"\nArtist: {music.Artist}";
+                        tip += $"\nAlbum: {music.Album}";
+                        tip += $"\nTrack: #{music.TrackNumber}";
+                        tip += $"\nGenre: {string.Join(", ", music.Genre)}";
                         // Divides as a double and rounds for display; for example, 320500 shows as
                         // 321kbps.
-                        tip += $"\nBitrate: {resp1.Bitrate / 1000.0:N0}kbps";
-                        tip += $"\nDuration: {resp1.Duration:hh\\:mm\\:ss}";
+                        tip += $"\nBitrate: {music.Bitrate / 1000.0:N0}kbps";
+                        tip += $"\nDuration: {music.Duration:hh\\:mm\\:ss}";
                     }
                     else if (IsImage)
                     {
                         // The storage API is given the path with the long-path prefix removed.
-                        StorageFile output = await StorageFile.GetFileFromPathAsync(NormalPath);
-                        using IRandomAccessStreamWithContentType input = await output.OpenReadAsync();
-                        BitmapDecoder decoder = await BitmapDecoder.CreateAsync(input);
+                        StorageFile file = await StorageFile.GetFileFromPathAsync(NormalPath);
+                        using IRandomAccessStreamWithContentType stream = await file.OpenReadAsync();
+                        BitmapDecoder decoder = await BitmapDecoder.CreateAsync(stream);
                         // Only Rgba16 and Rgba8 are mapped; any other pixel format shows as depth
                         // 0.
                         uint depth = decoder.BitmapPixelFormat switch

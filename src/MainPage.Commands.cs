@@ -17,14 +17,14 @@ namespace MediaViewer
     public sealed partial class MainPage : Page
     {
 
-        async Task<long> GetDirectorySyzeFromPath(string path, bool hiden = false, CancellationToken? token = null, IProgress<(long, int)> progress = null)
+        async Task<long> GetDirectorySizeFromPath(string path, bool hidden = false, CancellationToken? token = null, IProgress<(long, int)> progress = null)
         {
             // 1. バッファチェック
             if (string.IsNullOrEmpty(path))
             {
                 return 0; 
             }
-            if (!hiden)
+            if (!hidden)
             {
                 var v = FolderBuff.Find((n) => n.Path == path);
                 if (v.Path != default || v.count != default || v.Size != default)
@@ -38,11 +38,11 @@ namespace MediaViewer
                 // --- 2. AttributesToSkip の設定 ---
                 // デフォルト（未設定 or false）:
                 //    隠し(2) と 再解析ポイント(1024) を除外する
-                // hiden が true の場合:
+                // hidden が true の場合:
                 //    隠し属性を除外しない（再解析ポイントのみ除外）
                 System.IO.FileAttributes attributesToSkip = System.IO.FileAttributes.ReparsePoint;
 
-                if (!hiden)
+                if (!hidden)
                 {
                     attributesToSkip |= System.IO.FileAttributes.Hidden;
                 }
@@ -79,7 +79,7 @@ namespace MediaViewer
                 }
                 progress?.Report((size, count));
 
-                if (!hiden)
+                if (!hidden)
                 {
                     FolderBuff.Add((path, count, size));
                 }
@@ -241,9 +241,9 @@ namespace MediaViewer
 
         async Task AddGroupTab(TabView tabs)
         {
-            if (_tabsAdd)
+            if (_isAddingTab)
                 return;
-            _tabsAdd = true;
+            _isAddingTab = true;
             try
             {
                 if (MediaViewer.Properties.Settings.GRPList.Count == 64)
@@ -263,7 +263,7 @@ namespace MediaViewer
             }
             finally
             {
-                _tabsAdd = false;
+                _isAddingTab = false;
             }
         }
 

@@ -75,7 +75,7 @@ public sealed partial class MainPage : Page
 	/// <summary>
 	/// フォルダサイズの計測
 	/// </summary>
-	async Task<long> FolderSizeAsync(string path, bool hiden, CancellationToken? token, IProgress<(long total, int file)> progress)
+	async Task<long> FolderSizeAsync(string path, bool hidden, CancellationToken? token, IProgress<(long total, int file)> progress)
 	{
 		return await Task.Run(() =>
 		{
@@ -83,7 +83,7 @@ public sealed partial class MainPage : Page
 			{
 				RecurseSubdirectories = true,
 				IgnoreInaccessible = true,
-				AttributesToSkip = (hiden ? 0 : FileAttributes.Hidden) | FileAttributes.ReparsePoint,
+				AttributesToSkip = (hidden ? 0 : FileAttributes.Hidden) | FileAttributes.ReparsePoint,
 			};
 			long total = 0;
 			int cnt = 0;
@@ -114,7 +114,7 @@ public sealed partial class MainPage : Page
 			progress?.Report((total, cnt));
 			// Only scans that skip hidden files are cached, so a cached total never includes
 			// hidden files.
-			if (!hiden) FolderBuff.Add((path, cnt, total));
+			if (!hidden) FolderBuff.Add((path, cnt, total));
 			return total;
 		});
 	}

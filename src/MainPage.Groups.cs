@@ -212,7 +212,7 @@ namespace MediaViewer
 		}
 
     
-    private async Task ChangeFolder(string path, bool hiden = false)
+    private async Task ChangeFolder(string path, bool hidden = false)
     {
 			if(string.IsNullOrEmpty(path)) { return; }
       if(0 == TabsView.TabItems.Count) { return; }
@@ -241,16 +241,16 @@ namespace MediaViewer
             MessageArea.Text = $"Count: {prg:#,0}";
           });
 
-          await LoadDirectoryContents(path, progress, hiden);
+          await LoadDirectoryContents(path, progress, hidden);
           // The title is set after loading, so it reflects the final count.
           ViewModel.TitleDisp = data.Title(FileList.Count);
 
-         	await GroupSize(data, hiden);
+         	await GroupSize(data, hidden);
         }
       }
     }
 
-    private async Task GroupSize(GroupList data, bool hiden = false)
+    private async Task GroupSize(GroupList data, bool hidden = false)
     {
       if(FileList != null) {
         Message($"Count: {FileList.Count:#,0}", false);
@@ -263,18 +263,18 @@ namespace MediaViewer
 
       // A drive root such as "\\?\C:\" is 7 characters long; no size walk is started for it. A
       // group tab passes "" and goes on to sum its list.
-      var DriveLen = "\\\\?\\".Length + 3;
-      if(DriveLen == path.Length) {
+      var driveLength = "\\\\?\\".Length + 3;
+      if(driveLength == path.Length) {
         return;
       }
 
-      // Cancel the previous size run and wait until it clears _CapaCount before disposing its
+      // Cancel the previous size run and wait until it clears _isCountingSize before disposing its
       // token source, so the old task never sees a disposed source.
       if(_cts != null) {
-        if(_CapaCount) {
+        if(_isCountingSize) {
           _cts.Cancel();
         }
-        while(_CapaCount) {
+        while(_isCountingSize) {
           await Task.Delay(ZoomStep);
         }
         _cts.Dispose();
@@ -296,15 +296,15 @@ namespace MediaViewer
         Capac.Text = "Size: " + Util.ToReadableSize(prg.totalSize);
       });
 
-      _CapaCount = true;
+      _isCountingSize = true;
       dotTimer.Start();
 
 	    try {
   	    // A folder tab showing every member walks the folder on disk. Filtered views and group
   	    // tabs sum only the files in FileList.
-  	    if(DriveLen < path.Length && data.IsAll) {
+  	    if(driveLength < path.Length && data.IsAll) {
         	Total.Visibility = Visibility.Visible;
-	        await GetDirectorySyzeFromPath(path, hiden, _cts.Token, progress);
+	        await GetDirectorySizeFromPath(path, hidden, _cts.Token, progress);
 	      } else {
 	        Total.Visibility = Visibility.Collapsed;
 	        await GetTotalFileSizeAsync(FileList, _cts.Token, progress);
@@ -314,8 +314,8 @@ namespace MediaViewer
       }
 
       // Reached even when the run is cancelled or throws, because the catch above swallows it. The
-      // next call would otherwise wait forever on _CapaCount.
-      _CapaCount = false;
+      // next call would otherwise wait forever on _isCountingSize.
+      _isCountingSize = false;
       dotTimer.Stop();
       Times.Text = "";
     }
@@ -375,8 +375,8 @@ namespace MediaViewer
       }
 
       // Holding Shift picks the descending order.
-      bool f = InputKeyboardSource.GetKeyStateForCurrentThread(Windows.System.VirtualKey.Shift).HasFlag(Windows.UI.Core.CoreVirtualKeyStates.Down);
-      FilesView.ItemsSource = FileList = data.List(f ? ListMode.FileD : ListMode.File);
+      bool descending = InputKeyboardSource.GetKeyStateForCurrentThread(Windows.System.VirtualKey.Shift).HasFlag(Windows.UI.Core.CoreVirtualKeyStates.Down);
+      FilesView.ItemsSource = FileList = data.List(descending ? ListMode.FileD : ListMode.File);
 
       await GroupSize(data);
     }
@@ -388,8 +388,8 @@ namespace MediaViewer
         return;
       }
 
-      bool f = InputKeyboardSource.GetKeyStateForCurrentThread(Windows.System.VirtualKey.Shift).HasFlag(Windows.UI.Core.CoreVirtualKeyStates.Down);
-      FilesView.ItemsSource = FileList = data.List(f ? ListMode.TimeD : ListMode.Time);
+      bool descending = InputKeyboardSource.GetKeyStateForCurrentThread(Windows.System.VirtualKey.Shift).HasFlag(Windows.UI.Core.CoreVirtualKeyStates.Down);
+      FilesView.ItemsSource = FileList = data.List(descending ? ListMode.TimeD : ListMode.Time);
 
       await GroupSize(data);
     }
@@ -438,14 +438,14 @@ namespace MediaViewer
       }
 
 			// Only Shift alone counts; Ctrl+Shift gives the ascending order.
-			bool f = (sender.Modifiers == Windows.System.VirtualKeyModifiers.Shift);
+			bool descending = (sender.Modifiers == Windows.System.VirtualKeyModifiers.Shift);
 
       switch(sender.Key) {
       case Windows.System.VirtualKey.F:
-        FilesView.ItemsSource = FileList = data.List(f ? ListMode.FileD : ListMode.File);
+        FilesView.ItemsSource = FileList = data.List(descending ? ListMode.FileD : ListMode.File);
         break;
       case Windows.System.VirtualKey.T:
-        FilesView.ItemsSource = FileList = data.List(f ? ListMode.TimeD : ListMode.Time);
+        FilesView.ItemsSource = FileList = data.List(descending ? ListMode.TimeD : ListMode.Time);
         break;
       case Windows.System.VirtualKey.P:
         FilesView.ItemsSource = FileList = data.List(ListMode.Image);
@@ -711,8 +711,7 @@ namespace MediaViewer
         str = volume + " (" + drive + ")";
       }
 
-      var GetUsedResoure = Lang.GetResource("T_UsedSize");
-      str += $" {GetUsedResoure} {pos:F2} %";
+      str += $" {Lang.GetResource("T_UsedSize")} {pos:F2} %";
 
       return (str: str, ico: icon);
     }

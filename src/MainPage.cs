@@ -313,7 +313,7 @@ namespace MediaViewer
             if (items == null) return;
             items.Clear();
             int n = 0;
-            foreach (var member in _AppsData)
+            foreach (var member in _appsData)
             {
                 // Only apps marked as supported are offered.
                 if (!member.Support) continue;
@@ -430,12 +430,12 @@ namespace MediaViewer
         private void VROperation(Windows.System.VirtualKey key)
         {
             if ((MediaViewModel.CurrentPlayingView == null) || (MediaViewModel.CurrentPlayingView.MediaPlayer == null)) return;
-            var ole = MediaViewModel.CurrentPlayingView.MediaPlayer;
+            var player = MediaViewModel.CurrentPlayingView.MediaPlayer;
             // The view keys only act on stereo media.
-            if (!ole.StereoType) return;
+            if (!player.StereoType) return;
 
             bool shiftPressed = InputKeyboardSource.GetKeyStateForCurrentThread(Windows.System.VirtualKey.Shift).HasFlag(Windows.UI.Core.CoreVirtualKeyStates.Down);
-            bool altPressed = InputKeyboardSource.GetKeyStateForCurrentThread(Windows.System.VirtualKey.Control).HasFlag(Windows.UI.Core.CoreVirtualKeyStates.Down);
+            bool ctrlPressed = InputKeyboardSource.GetKeyStateForCurrentThread(Windows.System.VirtualKey.Control).HasFlag(Windows.UI.Core.CoreVirtualKeyStates.Down);
 
             // Shift+L resets the view to the neutral pose instead of turning it.
             if (shiftPressed && Windows.System.VirtualKey.L == key)
@@ -444,11 +444,11 @@ namespace MediaViewer
                 _yaw = 0;
                 _fov = 1f;
                 _roll = 0f;
-                ole.OperationVR(_pitch, _yaw, _fov, _roll); return;
+                player.OperationVR(_pitch, _yaw, _fov, _roll); return;
             }
 
             float pd = 0f, yd = 0f, fd = 0f, rd = 0f;
-            if (!altPressed)
+            if (!ctrlPressed)
             {
                 // Each step is 10 degrees in radians, about 0.1745.
                 if (Windows.System.VirtualKey.U == key) pd = 10 * (float)Math.PI / 180;
@@ -470,7 +470,7 @@ namespace MediaViewer
             _fov = Math.Clamp(_fov + fd, 0.2f, 2.0f); //0.2～2.0の視界（無限大だと計算が壊れる）
             _roll = Math.Clamp(_roll + rd, -(float)Math.PI, (float)Math.PI); //回転）
 
-            ole.OperationVR(_pitch, _yaw, _fov, _roll);
+            player.OperationVR(_pitch, _yaw, _fov, _roll);
         }
 
         private async Task SkipTimeLine(int sec)

@@ -30,12 +30,12 @@ namespace MediaViewer
         private bool _isAnimating = false;
         float _fov = 1;           // 視野角（ズーム用）
         float _pitch, _yaw, _roll; // 回転角度
-        bool _CapaCount;
+        bool _isCountingSize;
         int? _lastSelectedIndex;
         public ObservableCollection<FileSystemItem> FileList;
         public UIViewModel ViewModel { get; } = new UIViewModel();
         private CancellationTokenSource _cts = new CancellationTokenSource();
-        private AppsData[] _AppsData = [
+        private AppsData[] _appsData = [
             new AppsData{ Name = "ImageTouch", icon = "ms-appx:///Resources/ImageTouch.png", Type=AppsType.ImageTouch_EXE | AppsType.Searchable},
             new AppsData{ Name = "JIGPuzzle",  icon = "ms-appx:///Resources/JIGPuzzle.png", Type=AppsType.Type2D | AppsType.Searchable},
             new AppsData{ Name = "3DPlayer",   icon = "ms-appx:///Resources/3DPlayer.png", Type=AppsType.Type3D | AppsType.Searchable},
@@ -43,7 +43,7 @@ namespace MediaViewer
             new AppsData{ Name = "MView VLC",  icon = "ms-appx:///Resources/MViewVLC.png", Type=AppsType.MView_VLC},
             new AppsData{ Name = "MView UI3",  icon = "ms-appx:///Resources/MViewStore.png", Type=AppsType.StoreMView_UI3}
         ];
-        private bool _tabsAdd = false;
+        private bool _isAddingTab = false;
 
         #region メニューと点滅ボタン
         private ObservableCollection<NavLink> _navLinks = new()
@@ -132,13 +132,13 @@ namespace MediaViewer
                 {
                     ToolTipService.SetToolTip(addButton, Lang.GetResource("M_NewGroup/Text"));
                 }
-                if (TabsView.FindControl<Microsoft.UI.Xaml.Controls.Primitives.RepeatButton>("ScrollDecreaseButton") is { } SDecButton)
+                if (TabsView.FindControl<Microsoft.UI.Xaml.Controls.Primitives.RepeatButton>("ScrollDecreaseButton") is { } decreaseButton)
                 {
-                    ToolTipService.SetToolTip(SDecButton, Lang.GetResource("T_RightScroll"));
+                    ToolTipService.SetToolTip(decreaseButton, Lang.GetResource("T_RightScroll"));
                 }
-                if (TabsView.FindControl<Microsoft.UI.Xaml.Controls.Primitives.RepeatButton>("ScrollIncreaseButton") is { } SIncButton)
+                if (TabsView.FindControl<Microsoft.UI.Xaml.Controls.Primitives.RepeatButton>("ScrollIncreaseButton") is { } increaseButton)
                 {
-                    ToolTipService.SetToolTip(SIncButton, Lang.GetResource("T_LeftScroll"));
+                    ToolTipService.SetToolTip(increaseButton, Lang.GetResource("T_LeftScroll"));
                 }
             };
 
@@ -182,8 +182,8 @@ namespace MediaViewer
         {
             // Text starting with "Count" gets the normal brush; any other text is shown as a
             // message.
-            bool count = !MessageArea.Text.StartsWith("Count");
-            MessageArea.Foreground = MessageBrush(count);
+            bool err = !MessageArea.Text.StartsWith("Count");
+            MessageArea.Foreground = MessageBrush(err);
         }
         #endregion コンストラクタ
 
@@ -213,11 +213,11 @@ namespace MediaViewer
             Settings.TABList.Clear();
             foreach (TabViewItem obj in TabsView.TabItems)
             {
-                bool folderTab = obj.Tag is bool bl && bl;
+                bool userTab = obj.Tag is bool bl && bl;
                 var list = (obj as TabViewItem)?.DataContext as GroupList;
                 if (list != null)
                 {
-                    Settings.TABList.Add(folderTab ? list.Name : string.Empty);
+                    Settings.TABList.Add(userTab ? list.Name : string.Empty);
                 }
             }
             // When the folder tab is active, GRPName is cleared so the next start selects the
@@ -468,7 +468,7 @@ namespace MediaViewer
             GC.WaitForPendingFinalizers();
         }
 
-        private async Task LoadDirectoryContents(string path, IProgress<int> prog, bool hiden)
+        private async Task LoadDirectoryContents(string path, IProgress<int> prog, bool hidden)
         {
             prog.Report(0);
             // With no FileList nothing is listed, and the progress stays at 0.
@@ -490,14 +490,14 @@ namespace MediaViewer
                 {
                     RecurseSubdirectories = false,
                     IgnoreInaccessible = true,
-                    AttributesToSkip = (hiden ? 0 : FileAttributes.Hidden) | FileAttributes.System
+                    AttributesToSkip = (hidden ? 0 : FileAttributes.Hidden) | FileAttributes.System
                 };
-                IEnumerable<DirectoryInfo> Dir = dirInfo.EnumerateDirectories("*", option);
-                IEnumerable<FileInfo> File = dirInfo.EnumerateFiles("*", option);
+                IEnumerable<DirectoryInfo> dirs = dirInfo.EnumerateDirectories("*", option);
+                IEnumerable<FileInfo> files = dirInfo.EnumerateFiles("*", option);
 
                 // Ordering by "is FileInfo" puts false first, so folders come before files, and
                 // each group is sorted by name.
-                var sortList = Dir.Cast<FileSystemInfo>().Concat(File).
+                var sortList = dirs.Cast<FileSystemInfo>().Concat(files).
                     OrderBy(item => item is FileInfo).
                     ThenBy(item => item.Name, new ExplorerStringComparer());
                 foreach (var item in sortList)

@@ -230,8 +230,8 @@ namespace MediaViewer
                 return;
             }
 
-            bool canmove = 0 < Settings.GRPList.Count;
-            bool isMinimized = Win32API.IsZoomed(Handle);       // 最大化されていれば true
+            bool hasGroups = 0 < Settings.GRPList.Count;
+            bool isMaximized = Win32API.IsZoomed(Handle);       // 最大化されていれば true
 
             // Restore is enabled only while maximized; move, resize and maximize only while not.
             foreach (var item in systemMenu.Items)
@@ -239,17 +239,17 @@ namespace MediaViewer
                 switch (item.Name)
                 {
                 case "restore":
-                    item.IsEnabled = isMinimized;
+                    item.IsEnabled = isMaximized;
                     break;
                 case "wmove":
                 case "resize":
                 case "maxm":
-                    item.IsEnabled = !isMinimized;
+                    item.IsEnabled = !isMaximized;
                     break;
                 // The group submenu is rebuilt only when at least one group exists; otherwise it
                 // stays disabled with its old items.
                 case "group":       // グループメニュー
-                    item.IsEnabled = canmove;
+                    item.IsEnabled = hasGroups;
                     if (!item.IsEnabled) break;
 
                     Mainpage.GRPMenuUpdate((item as MenuFlyoutSubItem)?.Items);

@@ -186,9 +186,8 @@ namespace MediaViewer
 				}
 				else
 				{
-					BitmapImage _noAlbumImage = App.NoAlbumImage;
-					MediaControl.SetThumbnail(path, _noAlbumImage);
-					ThumbnImage.Source = _noAlbumImage;
+					MediaControl.SetThumbnail(path, App.NoAlbumImage);
+					ThumbnImage.Source = App.NoAlbumImage;
 				}
 				FFmpegCtrl.Visibility = Visibility.Collapsed;
 				ThumbnPanel.Background = MediaControl.AudioBack;
@@ -289,8 +288,7 @@ namespace MediaViewer
 			// the saved seek matches the frame shown.
 			await view.RegThumbnail(view.MediaPlayer);
 			view.MediaPlayer.Pause();
-			TimeSpan tss = view.MediaPlayer.Position;
-			if(null!= view.MediaPlayer.Path)MediaControl.UpdateSeek(view.MediaPlayer.Path, tss);
+			if(null!= view.MediaPlayer.Path)MediaControl.UpdateSeek(view.MediaPlayer.Path, view.MediaPlayer.Position);
 		}
 
 		// ã‚¢ã‚¤ãƒ†ãƒ åŸç‚¹ï¼š(ItemViewHelper.cs) ã§ã® Pause2Play ã¯ã€æ‰‹å‹•ã®ã¿ã€ãã®ãŸã‚ã€Playå¤‰åŒ–ã¯ãªã„

@@ -35,9 +35,9 @@ namespace VideoLibrary
         /// </summary>
         public static VideoView? GetView(string path, VideoView view)
         {
-            if (_vlcList.TryGetValue(path, out var vieww))
+            if (_vlcList.TryGetValue(path, out var registered))
             {
-                return vieww;
+                return registered;
             }
 
             _vlcList[path] = view;
@@ -315,9 +315,9 @@ namespace VideoLibrary
             // the parsed track list.
             await media.Parse();
 
-            var tackes = media.Tracks;
-            bool video = tackes.Any(t => t.TrackType == TrackType.Video);
-            bool audio = tackes.Any(t => t.TrackType == TrackType.Audio);
+            var tracks = media.Tracks;
+            bool video = tracks.Any(t => t.TrackType == TrackType.Video);
+            bool audio = tracks.Any(t => t.TrackType == TrackType.Audio);
             if (video)
             {
                 if (InitializeSurface() == false)
@@ -330,7 +330,7 @@ namespace VideoLibrary
                 // width, height and stride as the buffer, so each decoded frame fits the buffer
                 // Lock hands out.
                 _player.SetVideoCallbacks(Lock, Unlock, Display);
-                var track = tackes?.FirstOrDefault(t => t.TrackType == TrackType.Video);
+                var track = tracks?.FirstOrDefault(t => t.TrackType == TrackType.Video);
                 if (track == null)
                     return false;
 
