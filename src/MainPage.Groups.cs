@@ -167,7 +167,7 @@ namespace MediaViewer
           ExpandToRoot(node);
           // Gives the tree time to create containers for the expanded nodes before
           // ContainerFromNode is asked for one.
-          await Task.Delay(ZoomStep); // when there are many folders, slowdown
+          await Task.Delay(10); // when there are many folders, slowdown
 
           if(FolderTreeView.SelectedNode != node) {
             FolderTreeView.SelectedNode = node;
@@ -275,7 +275,7 @@ namespace MediaViewer
           _cts.Cancel();
         }
         while(_isCountingSize) {
-          await Task.Delay(ZoomStep);
+          await Task.Delay(10);
         }
         _cts.Dispose();
       }
@@ -638,9 +638,9 @@ namespace MediaViewer
     {
       if(InputKeyboardSource.GetKeyStateForCurrentThread(Windows.System.VirtualKey.Control).HasFlag(Windows.UI.Core.CoreVirtualKeyStates.Down)) {
         var mouseDelta = e.GetCurrentPoint(FilesView).Properties.MouseWheelDelta;
-        // Ctrl+wheel: up adds ZoomStep, down subtracts 10; the result is clamped to the slider
+        // Ctrl+wheel: up adds ZoomStep, down subtracts it; the result is clamped to the slider
         // range.
-        double zoomValue = ZoomSlider.Value + ((0 < mouseDelta) ? ZoomStep : -10);
+        double zoomValue = ZoomSlider.Value + ((0 < mouseDelta) ? ZoomStep : -ZoomStep);
   
         zoomValue = Math.Clamp(zoomValue, ZoomSlider.Minimum, ZoomSlider.Maximum); 
         ZoomSlider.Value = zoomValue;

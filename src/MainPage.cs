@@ -66,8 +66,7 @@ namespace MediaViewer
         }
         private void DragBar_PointerEntered(object sender, PointerRoutedEventArgs e)
         {
-            // The cursor type comes from ZoomStep cast to a CoreCursorType.
-            DragBar.Cursor = InputCursor.CreateFromCoreCursor(new CoreCursor((CoreCursorType)ZoomStep, 0));
+            DragBar.Cursor = InputCursor.CreateFromCoreCursor(new CoreCursor(CoreCursorType.SizeWestEast, 0));
         }
         private void DragBar_PointerExited(object sender, PointerRoutedEventArgs e)
         {
@@ -396,20 +395,20 @@ namespace MediaViewer
                 case Windows.System.VirtualKey.Number3:
                 case Windows.System.VirtualKey.Number4:
                 case Windows.System.VirtualKey.Number5:
-                    // VirtualKey.Number1 to Number5 are 0x31 to 0x35, so subtracting 0x30 gives 1 to 5.
-                    // For example, Number3 skips 180 seconds forward, or back with Alt.
-                    int m1 = (int)e.Key - 0x30;
-                    await SkipTimeLine(60 * (alt ? -m1 : m1));
+                    // Number1 to Number5 less Number0 give 1 to 5 minutes. For example, Number3
+                    // skips 180 seconds forward, or back with Alt.
+                    int minutes = e.Key - Windows.System.VirtualKey.Number0;
+                    await SkipTimeLine(60 * (alt ? -minutes : minutes));
                     break;
                 case Windows.System.VirtualKey.NumberPad1:
                 case Windows.System.VirtualKey.NumberPad2:
                 case Windows.System.VirtualKey.NumberPad3:
                 case Windows.System.VirtualKey.NumberPad4:
                 case Windows.System.VirtualKey.NumberPad5:
-                    // NumberPad1 to 5 are 0x61 to 0x65, so subtracting 0x60 gives 1 to 5. For
+                    // NumberPad1 to 5 less NumberPad0 give 1 to 5 steps of ten minutes. For
                     // example, NumberPad3 skips 1800 seconds.
-                    int m5 = (int)e.Key - 0x60;
-                    await SkipTimeLine(600 * (alt ? -m5 : m5));
+                    int tenMinutes = e.Key - Windows.System.VirtualKey.NumberPad0;
+                    await SkipTimeLine(600 * (alt ? -tenMinutes : tenMinutes));
                     break;
                 case Windows.System.VirtualKey.Number0:
                 case Windows.System.VirtualKey.NumberPad0:

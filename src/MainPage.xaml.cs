@@ -167,11 +167,11 @@ namespace MediaViewer
             }
 
             // The open-media entry is disabled while App.appsType is Unknown, and the theme entry
-            // while App.Theme is not Dark.
+            // while a switch has fixed App.Theme (2 is none, as in MainWindow.ChangeTheme).
             commandBox.ContainerContentChanging += (s, e) => {
                 var ix = (e.Item as NavLink)!;
                 if ((ix.Glyph == "\uE768" && App.appsType == AppsType.Unknown) ||
-                    (ix.Glyph == "\uE793" && App.Theme != (int)ElementTheme.Dark))
+                    (ix.Glyph == "\uE793" && App.Theme != 2))
                 {
                     e.ItemContainer.IsEnabled = false;
                 }
