@@ -106,7 +106,7 @@ namespace MediaViewer
         public ItemKind Kind
         {
             get => _kind;
-            set => SetProperty(ref _kind, (value));
+            set => SetProperty(ref _kind, value);
         }
         public void SetType(MediaType type) { _mediaType = type; }
 

@@ -12,7 +12,6 @@ namespace MediaViewer
         public void Del(FileSystemItem f) { _list.Remove(f); }
         public ListMode Mode => _mode;
 
-        ObservableCollection<FileSystemItem> _temp;
         ListMode _mode;
 
         public ObservableCollection<FileSystemItem> List(ListMode mode = ListMode.Auto)
@@ -52,12 +51,12 @@ namespace MediaViewer
         private ObservableCollection<FileSystemItem> TimeSort => _list = new(_list.OrderBy(n => n.Update));
         private ObservableCollection<FileSystemItem> TimeDescend => _list = new(_list.OrderByDescending(n => n.Update));
         /// <summary>
-        /// Filters copy into _temp and leave _list whole; later Add or Del do not reach a filtered
+        /// Filters return a copy and leave _list whole; later Add or Del do not reach a filtered
         /// list already returned.
         /// </summary>
-        private ObservableCollection<FileSystemItem> AudioSelect => _temp = new(_list.Where(n => n.IsAudio).OrderBy(n => n.Name));
-        private ObservableCollection<FileSystemItem> VideoSelect => _temp = new(_list.Where(n => n.IsVideo).OrderBy(n => n.Name));
-        private ObservableCollection<FileSystemItem> ImageSelect => _temp = new(_list.Where(n => n.IsImage).OrderBy(n => n.Name));
+        private ObservableCollection<FileSystemItem> AudioSelect => new(_list.Where(n => n.IsAudio).OrderBy(n => n.Name));
+        private ObservableCollection<FileSystemItem> VideoSelect => new(_list.Where(n => n.IsVideo).OrderBy(n => n.Name));
+        private ObservableCollection<FileSystemItem> ImageSelect => new(_list.Where(n => n.IsImage).OrderBy(n => n.Name));
         public string Title(int count)
         {
             // Drops the \\?\ long-path prefix, e.g. "\\?\D:\Music" becomes "D:\Music".

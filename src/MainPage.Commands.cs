@@ -33,8 +33,7 @@ namespace MediaViewer
                     return v.Size;
                 }
             }
-            CancellationToken cancel = token ?? CancellationToken.None;
-            long result = await Task.Run(() => {
+            return await Task.Run(() => {
                 // --- 2. AttributesToSkip の設定 ---
                 // デフォルト（未設定 or false）:
                 //    隠し(2) と 再解析ポイント(1024) を除外する
@@ -67,7 +66,7 @@ namespace MediaViewer
 
                     try
                     {
-                        size += (Win32API.GetFileSizeFast(file));
+                        size += Win32API.GetFileSizeFast(file);
                         count++;
                         if ((DateTime.UtcNow - nextReport).TotalMilliseconds > 500)
                         {
@@ -84,8 +83,7 @@ namespace MediaViewer
                     FolderBuff.Add((path, count, size));
                 }
                 return size;
-            }, cancel);
-            return result;
+            }, token ?? CancellationToken.None);
         }
 
         async void FilesView_DragStarting(UIElement sender, DragStartingEventArgs e)
@@ -134,19 +132,19 @@ namespace MediaViewer
 
         async Task DoApplicationExecute(AppsType type)
         {
-            if (FilesView.SelectedItems.Count > 0 && FilesView.SelectedItems.Count == 1 && FilesView.SelectedItem is FileSystemItem item)
+            if (FilesView.SelectedItems.Count == 1 && FilesView.SelectedItem is FileSystemItem item)
             {
-                if (item.IsCloud == true)
+                if (item.IsCloud)
                 {
-                    var result = await MsgBox.Show(this, string.Format(Lang.GetResource("W_IsCloud"), item.NormalPath), "File binder", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    await MsgBox.Show(this, string.Format(Lang.GetResource("W_IsCloud"), item.NormalPath), "File binder", MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
-                else if (item.IsFolder == true)
+                else if (item.IsFolder)
                 {
                     ViewModel.CurrentPath = item.Path;
                 }
                 else if (!System.IO.File.Exists(item.Path))
                 {
-                    var result = await MsgBox.Show(this, string.Format(Lang.GetResource("W_NotFound"), item.NormalPath), "File binder", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    await MsgBox.Show(this, string.Format(Lang.GetResource("W_NotFound"), item.NormalPath), "File binder", MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
                 else
                 {
@@ -155,7 +153,7 @@ namespace MediaViewer
                     string exe = string.Empty;
                     string args = string.Empty;
                     TimeSpan timeSpan = TimeSpan.Zero;
-                    if (!Equals(null, MediaViewModel.CurrentPlayingView))
+                    if (null != MediaViewModel.CurrentPlayingView)
                     {
                         timeSpan = MediaViewModel.CurrentPlayingView.MediaPlayer == null ? TimeSpan.Zero : MediaViewModel.CurrentPlayingView.MediaPlayer.Position;
                     }

@@ -170,7 +170,7 @@ namespace MediaViewer
             string name = item.Text;
             // Open tabs are matched by header text against the clicked menu text, so group names
             // act as keys.
-            foreach (TabViewItem tab in (IEnumerable<object>)TabsView.TabItems)
+            foreach (TabViewItem tab in TabsView.TabItems)
             {
                 if ((string)tab.Header == name)
                 {
@@ -198,7 +198,7 @@ namespace MediaViewer
             if (data == null) return;
 
             var newTab = CreateTabData(data);
-            (TabsView.TabItems as IList<object>)?.Add(newTab);
+            TabsView.TabItems.Add(newTab);
             TabsView.SelectedItem = newTab;
 
             //リストの再読み込み
@@ -261,7 +261,7 @@ namespace MediaViewer
             ShowContextMenu();
         }
 
-        private MenuFlyoutItem GroupMenu(string group,int no)
+        private MenuFlyoutItem GroupMenu(string group)
         {
             return new MenuFlyoutItem { Text = group ?? "" };
         }
@@ -273,13 +273,13 @@ namespace MediaViewer
 
             //タブに登録ある項目を追加
             List<string> men = new List<string>();
-            foreach (TabViewItem itm in (IEnumerable<object>)TabsView.TabItems)
+            foreach (TabViewItem itm in TabsView.TabItems)
             {
                 GroupList? data = itm.DataContext as GroupList;
                 // Tabs whose data is not in the stored group list, such as folder tabs, are left
                 // out of the group menu.
                 if (data == null || (Properties.Settings.GRPList.IndexOf(data) < 0)) continue;
-                MenuFlyoutItem flyoutItem = GroupMenu(data.Name, n);
+                MenuFlyoutItem flyoutItem = GroupMenu(data.Name);
                 flyoutItem.Icon = new SymbolIcon(Symbol.Folder);
                 flyoutItem.Click += GRPFile_Click;
                 items.Add(flyoutItem);
@@ -296,12 +296,11 @@ namespace MediaViewer
                 // Recovery.
                 if (men.IndexOf(data.Name) < 0)
                 {
-                    MenuFlyoutItem flyoutItem = GroupMenu(data.Name, n);
+                    MenuFlyoutItem flyoutItem = GroupMenu(data.Name);
                     flyoutItem.Icon = new SymbolIcon(Symbol.Folder);
                     flyoutItem.Foreground = new Microsoft.UI.Xaml.Media.SolidColorBrush(Microsoft.UI.Colors.DarkGray);
                     flyoutItem.Click += GRPFile_Click;
                     items.Add(flyoutItem);
-                    n++;
                 }
             }
         }
@@ -311,18 +310,16 @@ namespace MediaViewer
         {
             if (items == null) return;
             items.Clear();
-            int n = 0;
             foreach (var member in _appsData)
             {
                 // Only apps marked as supported are offered.
                 if (!member.Support) continue;
-                MenuFlyoutItem itm = GroupMenu(member.Name, n);
+                MenuFlyoutItem itm = GroupMenu(member.Name);
                 // member.icon must be an absolute URI string, or the Uri constructor throws.
                 var img = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage(new Uri(member.icon));
                 itm.Icon = new ImageIcon { Source = img };
                 itm.Click += async (s, e) => { await SelectOpen(member.Type); };
                 items.Add(itm);
-                n++;
             }
         }
 
@@ -333,17 +330,15 @@ namespace MediaViewer
             if (gdata == null) return;
 
             subs.Items.Clear();
-            int n = 0;
             foreach (var grp in Properties.Settings.GRPList)
             {
                 // The current group is excluded because it cannot be a copy or move target for its
                 // own items.
                 if (grp.Name == gdata.Name) continue;
-                MenuFlyoutItem flyoutItem = GroupMenu(grp.Name, n);
+                MenuFlyoutItem flyoutItem = GroupMenu(grp.Name);
                 flyoutItem.Icon = new SymbolIcon(Symbol.Folder);
                 flyoutItem.Click += copy ? MemberCopy_Click : MemberMove_Click;
                 subs.Items.Add(flyoutItem);
-                n++;
             }
         }
 

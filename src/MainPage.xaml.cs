@@ -214,7 +214,7 @@ namespace MediaViewer
             foreach (TabViewItem obj in TabsView.TabItems)
             {
                 bool userTab = obj.Tag is bool bl && bl;
-                var list = (obj as TabViewItem)?.DataContext as GroupList;
+                var list = obj.DataContext as GroupList;
                 if (list != null)
                 {
                     Settings.TABList.Add(userTab ? list.Name : string.Empty);
@@ -552,9 +552,7 @@ namespace MediaViewer
 
         private async Task SelectOpen(AppsType type = AppsType.Unknown)
         {
-            var selectedItems = FilesView.SelectedItems.
-                        Where(s => s is FileSystemItem).
-                        Select(s => (FileSystemItem)s).ToArray();
+            var selectedItems = FilesView.SelectedItems.OfType<FileSystemItem>().ToArray();
             // ResetFlag runs even when the selection is empty or holds more than one item, but
             // only a single selected item is opened.
             await ResetFlag(true);

@@ -307,7 +307,7 @@ namespace MediaViewer
         }
 
         // バージョン情報
-        public async void Version_Click(object sender, RoutedEventArgs e)
+        public void Version_Click(object sender, RoutedEventArgs e)
         {
             AboutDlg();
         }

@@ -180,8 +180,6 @@ namespace MediaViewer
 						bitmap?.Dispose();
 						MediaControl.SetThumbnail(path, source);
 						ThumbnImage.Source = source;
-						bitmap = null;
-						source = null;
 					}
 				}
 				else
