@@ -19,22 +19,22 @@ namespace MediaViewer
 
         async Task<long> GetDirectorySizeFromPath(string path, bool hidden = false, CancellationToken? token = null, IProgress<(long, int)> progress = null)
         {
-            // 1. バッファチェック
+            // バッファチェック
             if (string.IsNullOrEmpty(path))
             {
                 return 0; 
             }
             if (!hidden)
             {
-                var v = FolderBuff.Find((n) => n.Path == path);
-                if (v.Path != default || v.count != default || v.Size != default)
+                var cached = FolderBuff.Find((n) => n.Path == path);
+                if (cached.Path != default || cached.count != default || cached.Size != default)
                 {
-                    progress?.Report((v.Size, v.count));
-                    return v.Size;
+                    progress?.Report((cached.Size, cached.count));
+                    return cached.Size;
                 }
             }
             return await Task.Run(() => {
-                // --- 2. AttributesToSkip の設定 ---
+                // AttributesToSkip の設定
                 // デフォルト（未設定 or false）:
                 //    隠し(2) と 再解析ポイント(1024) を除外する
                 // hidden が true の場合:
@@ -46,20 +46,19 @@ namespace MediaViewer
                     attributesToSkip |= System.IO.FileAttributes.Hidden;
                 }
 
-                // --- 3. 列挙オプションの設定 ---
+                // 列挙オプションの設定
                 var enumOptions = new EnumerationOptions
                 {
                     RecurseSubdirectories = true,
                     IgnoreInaccessible = true,
                     AttributesToSkip = attributesToSkip
                 };
-                // ----------------------------------------
 
                 long size = 0;
                 int count = 0;
                 DateTime nextReport = DateTime.UtcNow;
 
-                // 5. ループ処理
+                // ループ処理
                 foreach (var file in Directory.EnumerateFiles(path, "*", enumOptions))
                 {
                     token?.ThrowIfCancellationRequested();

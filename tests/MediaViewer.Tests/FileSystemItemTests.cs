@@ -3,7 +3,7 @@ using Xunit;
 namespace MediaViewer.Tests
 {
     /// <summary>
-    /// J8: the media-type rules that pick a tile, and the tooltip facts of a file.
+    /// The media-type rules that pick a tile, and the tooltip facts of a file.
     /// </summary>
     public class FileSystemItemTests : IDisposable
     {

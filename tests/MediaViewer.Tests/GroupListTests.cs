@@ -3,7 +3,7 @@ using Xunit;
 namespace MediaViewer.Tests
 {
     /// <summary>
-    /// J6: a group's sorting and filtering, and J5's member rules.
+    /// A group's sorting and filtering, and its member rules.
     /// </summary>
     public class GroupListTests : IDisposable
     {

@@ -4,7 +4,7 @@ using Xunit;
 namespace MediaViewer.Tests
 {
     /// <summary>
-    /// J15: the settings kept between runs.
+    /// The settings kept between runs.
     /// </summary>
     public class SettingsTests : IDisposable
     {
