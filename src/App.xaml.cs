@@ -83,7 +83,7 @@ namespace MediaViewer
             Media.InitPlayer();
             var languages = new[] { "ja-JP", "en-US" };
             var args = Environment.GetCommandLineArgs();
-            var sargs = string.Empty;
+            var language = string.Empty;
             // Arguments are scanned in order, so for repeated switches the last one wins, for
             // example "/ja /en" gives en-US.
             foreach (var arg in WinUILibrary.Libs.ArgumentSplit(args, ArgsURL, out _))
@@ -91,10 +91,10 @@ namespace MediaViewer
                 switch (arg.ToLower())
                 {
                     case "/ja":
-                        sargs = languages[0];
+                        language = languages[0];
                         break;
                     case "/en":
-                        sargs = languages[1];
+                        language = languages[1];
                         break;
                     case "/dark":
                         Theme = 0;
@@ -118,7 +118,7 @@ namespace MediaViewer
             }
             this.InitializeComponent();
 
-            Lang.Code = string.IsNullOrEmpty(sargs) ? System.Globalization.CultureInfo.CurrentUICulture.Name : sargs;
+            Lang.Code = string.IsNullOrEmpty(language) ? System.Globalization.CultureInfo.CurrentUICulture.Name : language;
             // Any UI culture other than ja-JP or en-US falls back to en-US, for example fr-FR
             // gives en-US.
             if (Array.Find(languages, n => n == Lang.Code) == null) {

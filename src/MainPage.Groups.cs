@@ -666,7 +666,7 @@ namespace MediaViewer
     private (string str, string ico) GetVolumeLabel(DriveInfo info)
     {
       // Percent of the drive in use. A 500 GB drive with 125 GB free gives 75.00.
-      double pos = (double)(info.TotalSize - info.AvailableFreeSpace) / info.TotalSize * 100;
+      double used = (double)(info.TotalSize - info.AvailableFreeSpace) / info.TotalSize * 100;
 
       // Convert back-slash from drive letter
       var drive = info.Name.Substring(0, 2) ?? "";
@@ -683,10 +683,10 @@ namespace MediaViewer
         if(!String.IsNullOrEmpty(uncPath)) {
           // For "\\server\share" the last backslash is at index 8, giving "share (\\server)". A
           // backslash at index 2 or lower gives the whole UNC path in parentheses.
-          int pos1 = uncPath.LastIndexOf('\\');
+          int lastSlash = uncPath.LastIndexOf('\\');
 
-          if(2 < pos1) {
-            volume = uncPath.Substring(pos1 + 1) + " (" + uncPath.Substring(0, pos1) + ")";
+          if(2 < lastSlash) {
+            volume = uncPath.Substring(lastSlash + 1) + " (" + uncPath.Substring(0, lastSlash) + ")";
           } else {
             volume = "(" + uncPath + ")";
           }            
@@ -711,7 +711,7 @@ namespace MediaViewer
         str = volume + " (" + drive + ")";
       }
 
-      str += $" {Lang.GetResource("T_UsedSize")} {pos:F2} %";
+      str += $" {Lang.GetResource("T_UsedSize")} {used:F2} %";
 
       return (str: str, ico: icon);
     }

@@ -272,7 +272,7 @@ namespace MediaViewer
             int n = 0;
 
             //タブに登録ある項目を追加
-            List<string> men = new List<string>();
+            List<string> tabNames = new List<string>();
             foreach (TabViewItem itm in TabsView.TabItems)
             {
                 GroupList? data = itm.DataContext as GroupList;
@@ -283,7 +283,7 @@ namespace MediaViewer
                 flyoutItem.Icon = new SymbolIcon(Symbol.Folder);
                 flyoutItem.Click += GRPFile_Click;
                 items.Add(flyoutItem);
-                men.Add(data.Name);
+                tabNames.Add(data.Name);
                 n++;
             }
             // If every group already has a tab, the grey list would be empty.
@@ -294,7 +294,7 @@ namespace MediaViewer
             {
                 // Groups without an open tab are added in grey; clicking one reopens it through
                 // Recovery.
-                if (men.IndexOf(data.Name) < 0)
+                if (tabNames.IndexOf(data.Name) < 0)
                 {
                     MenuFlyoutItem flyoutItem = GroupMenu(data.Name);
                     flyoutItem.Icon = new SymbolIcon(Symbol.Folder);

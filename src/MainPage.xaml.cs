@@ -145,8 +145,8 @@ namespace MediaViewer
             // The width is restored even when the pane opens closed, so reopening it can go back
             // to the saved width.
             _beforeWidth = Settings.Default.SplitPos;
-            var mc = Settings.Default.SplitOpen ? _beforeWidth : 0;
-            TreeCol.Width = new GridLength(mc);
+            var treeWidth = Settings.Default.SplitOpen ? _beforeWidth : 0;
+            TreeCol.Width = new GridLength(treeWidth);
             RootGrid.PointerMoved += RootGrid_PointerMoved;
             ViewModel.PropertyChanged += ViewModel_PropertyChanged;
             InitializeFolderTree();
@@ -169,9 +169,9 @@ namespace MediaViewer
             // The open-media entry is disabled while App.appsType is Unknown, and the theme entry
             // while a switch has fixed App.Theme (2 is none, as in MainWindow.ChangeTheme).
             commandBox.ContainerContentChanging += (s, e) => {
-                var ix = (e.Item as NavLink)!;
-                if ((ix.Glyph == "\uE768" && App.appsType == AppsType.Unknown) ||
-                    (ix.Glyph == "\uE793" && App.Theme != 2))
+                var link = (e.Item as NavLink)!;
+                if ((link.Glyph == "\uE768" && App.appsType == AppsType.Unknown) ||
+                    (link.Glyph == "\uE793" && App.Theme != 2))
                 {
                     e.ItemContainer.IsEnabled = false;
                 }

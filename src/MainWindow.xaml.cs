@@ -79,7 +79,7 @@ namespace MediaViewer
 
         private void MainWindow_Closed(object sender, WindowEventArgs e)
         {
-            string s = Win32API.GetWindowPosition(this);
+            string position = Win32API.GetWindowPosition(this);
 
             // SystemEvents is static and would otherwise keep this window reachable after closing.
             Microsoft.Win32.SystemEvents.SessionEnding -= SystemEvents_SessionEnding;
@@ -92,7 +92,7 @@ namespace MediaViewer
             Mainpage.Closing();
 
             //ウィンドウ位置、ズーム状態を記憶
-            Settings.Default.Window = s;
+            Settings.Default.Window = position;
             Settings.Default.SaveSetting();
         }
 
